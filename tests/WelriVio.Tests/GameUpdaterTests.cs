@@ -127,6 +127,23 @@ public sealed class GameUpdaterTests : IDisposable
     }
 
     [Fact]
+    public async Task SelfUpdate_SwapsLauncher_AndStartsItWithCleanup()
+    {
+        var launcher = Path.Combine(_root, "launcher");
+        File.WriteAllText(launcher, "old launcher");
+        File.SetUnixFileMode(launcher, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var argsFile = Path.Combine(_root, "args.txt");
+        var script = $"#!/bin/sh\necho \"$@\" > '{argsFile}.tmp' && mv '{argsFile}.tmp' '{argsFile}'\n";
+        var manifest = new ReleaseManifest { FileBase = "files", Launcher = ServeFile("launcher.sh", script) };
+
+        Assert.True(await _updater.ApplySelfUpdateAsync(manifest, launcher, null, default));
+
+        Assert.Equal(script, File.ReadAllText(launcher));
+        for (var i = 0; i < 100 && !File.Exists(argsFile); i++) await Task.Delay(100);
+        Assert.Equal($"--cleanup {launcher}.old", File.ReadAllText(argsFile).Trim());
+    }
+
+    [Fact]
     public async Task SafePaths_BlockTraversal()
     {
         Assert.Throws<InvalidDataException>(() => GameUpdater.SafeCombine(Install, "../x"));

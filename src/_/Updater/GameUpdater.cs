@@ -236,6 +236,7 @@ public sealed class GameUpdater : IDisposable
             try { File.Delete(oldExe); } catch { }
         }
 
+        if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(newExe, File.GetUnixFileMode(currentLauncherExe));
         bool swapped = false;
         for (int attempt = 0; attempt < 20; attempt++)
         {
