@@ -60,13 +60,13 @@ public sealed class GameUpdaterTests : IDisposable
     {
         var launcher = Path.Combine(_root, "launcher");
         File.WriteAllText(launcher, "old launcher");
-        var received = ServePack("received", ("a.txt", "a"));
-        ServeManifest(new ReleaseManifest { Packs = [received] });
+        var receipted = ServePack("receipted", ("a.txt", "a"));
+        ServeManifest(new ReleaseManifest { Packs = [receipted] });
         await _updater.ApplyUpdatesAsync(await CheckAsync(), null, default);
         ServeManifest(new ReleaseManifest
         {
             Launcher = ServeFile("new-launcher", "new launcher"),
-            Packs = [ServePack("missing", ("b.txt", "b")), received],
+            Packs = [ServePack("missing", ("b.txt", "b")), receipted],
             Files = [ServeFile("missing.txt", "one"), ServeFile("changed.txt", "two"), ServeFile("kept.json", "{}", true)]
         });
         WriteInstalled("changed.txt", "TWO");
@@ -78,7 +78,7 @@ public sealed class GameUpdaterTests : IDisposable
         Assert.Equal(["missing.txt", "changed.txt"], plan.OutdatedFiles.Select(f => f.Path));
 
         var repair = await CheckAsync(true, launcher);
-        Assert.Equal(["missing", "received"], repair.MissingPacks.Select(p => p.Id));
+        Assert.Equal(["missing", "receipted"], repair.MissingPacks.Select(p => p.Id));
         Assert.Equal(["missing.txt", "changed.txt", "kept.json"], repair.OutdatedFiles.Select(f => f.Path));
     }
 
