@@ -107,7 +107,7 @@ public sealed class GameUpdaterTests : IDisposable
         var served = Encoding.ASCII.GetBytes("ORIGINAL-" + new string('x', 1000));
         Serve("files/big.bin", served);
         ServeManifest(new ReleaseManifest { Files = [new FileEntry { Path = "big.bin", Size = original.Length, Sha256 = Sha(original) }] });
-        File.WriteAllBytes(WriteInstalled("big.bin.part", ""), original[..9]);
+        WriteInstalled("big.bin.part", "original-");
 
         await _updater.ApplyUpdatesAsync(await CheckAsync(), null, default);
 
@@ -207,8 +207,9 @@ public sealed class GameUpdaterTests : IDisposable
             foreach (var (name, text) in entries)
                 using (var writer = new StreamWriter(archive.CreateEntry(name).Open()))
                     writer.Write(text);
-        Serve($"files/packs/{id}.zip", zip.ToArray());
-        return new PackEntry { Id = id, Path = $"packs/{id}.zip", Size = zip.Length, Sha256 = Sha(zip.ToArray()), ExtractTo = "Data" };
+        var data = zip.ToArray();
+        Serve($"files/packs/{id}.zip", data);
+        return new PackEntry { Id = id, Path = $"packs/{id}.zip", Size = data.Length, Sha256 = Sha(data), ExtractTo = "Data" };
     }
 
     private string WriteInstalled(string path, string text)
