@@ -249,6 +249,7 @@ public sealed class GameUpdater : IDisposable
             }
             catch (IOException)
             {
+                if (!File.Exists(currentLauncherExe) && File.Exists(oldExe)) File.Move(oldExe, currentLauncherExe);
                 await Task.Delay(500, ct);
             }
         }
