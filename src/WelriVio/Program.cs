@@ -1,12 +1,12 @@
 using System.Text.Json;
 using WelriVio;
 
-var cleanup = Array.IndexOf(args, "--cleanup");
-if (cleanup >= 0 && cleanup + 1 < args.Length)
+var cleanupIndex = Array.IndexOf(args, "--cleanup");
+if (cleanupIndex >= 0 && cleanupIndex + 1 < args.Length)
 {
     for (var attempt = 0; attempt < 20; attempt++)
     {
-        try { File.Delete(args[cleanup + 1]); break; }
+        try { File.Delete(args[cleanupIndex + 1]); break; }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { await Task.Delay(250); }
     }
 }
